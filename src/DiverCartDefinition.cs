@@ -627,10 +627,11 @@ namespace MedullaAdapter
                         double crabOmega =
                             vt * Math.Tan(crab) / chassis.ControlPointRadiusMeters;
 
-                        // In crab mode, vt is sent as the y component because the active frame was
-                        // rotated by pi/2 when the mode was prepared.
+                        // In crab mode, vt is sent as the x component: the active frame was
+                        // rotated by pi/2 when the mode was prepared, so its x axis lies along the
+                        // steered wheels.
                         if (!chassis.SendBodyTwist(
-                            new Twist2D(0d, vt, crabOmega),
+                            new Twist2D(vt, 0d, crabOmega),
                             interval))
                         {
                             chassis.StopImmediately();

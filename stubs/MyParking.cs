@@ -1,7 +1,7 @@
-// Replacement for MyParking (outside code that can't be had): the angle helper, the body twist and
-// the chassis adapter that turns a body twist into each steering module's angle (Th*, deg) and
-// wheel speeds (Speed<Module><Wheel>, m/s) from the chassis's module positions. Only the members
-// that the cart calls.
+// Replacement for MyParking (outside code that can't be had): the angle helper, the twist and the
+// chassis adapter that turns a twist in its motion frame into each steering module's angle (Th*,
+// deg) and wheel speeds (Speed<Module><Wheel>, m/s) from the chassis's module positions. Only the
+// members that the cart calls.
 using Medulla.Types;
 using MyParking.Shared;
 using System;
@@ -17,7 +17,8 @@ namespace MyParking.Shared
         }
     }
 
-    /// <summary>A body twist: vx and vy in m/s (x forward, y left), omega in rad/s.</summary>
+    /// <summary>A twist in the adapter's motion frame (the body frame: x forward, y left, unless
+    /// rotated): vx and vy in m/s, omega in rad/s.</summary>
     public readonly struct Twist2D
     {
         public readonly double Vx;
@@ -69,10 +70,13 @@ namespace MyParking
             var spinPose = SpinPose();
             var angles = new double[4];
             var speeds = new double[4];
+            // The twist is read in the active motion frame and turned into the body frame.
+            double bodyVx = twist.Vx * Math.Cos(_motionFrameRad) - twist.Vy * Math.Sin(_motionFrameRad);
+            double bodyVy = twist.Vx * Math.Sin(_motionFrameRad) + twist.Vy * Math.Cos(_motionFrameRad);
             for (int i = 0; i < 4; i++)
             {
-                double vx = twist.Vx - twist.Omega * modules[i].Y;
-                double vy = twist.Vy + twist.Omega * modules[i].X;
+                double vx = bodyVx - twist.Omega * modules[i].Y;
+                double vy = bodyVy + twist.Omega * modules[i].X;
                 if (_spinLocked)
                 {
                     // 锁舵：角度保持自转位姿，速度取沿锁定角度的分量
