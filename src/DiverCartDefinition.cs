@@ -457,7 +457,7 @@ namespace MedullaAdapter
             if (GhostMode)
                 return;
             // State stays -1 unless every bridge step below succeeds. Each failure returns early
-            // and leaves it at -1.
+            // and leaves it at -1; one after Open closes the bridge first.
             State = -1;
             Bridge = new MCUSerialBridge();
 
@@ -473,6 +473,7 @@ namespace MedullaAdapter
             if (err != MCUSerialBridgeError.Successful)
             {
                 Console.WriteLine($"MCU Reset FAILED: {err.ToDescription()}");
+                Bridge.Close();
                 return;
             }
             // The controller waits 500 ms after the reset before querying the microcontroller.
@@ -482,6 +483,7 @@ namespace MedullaAdapter
             if ((err = Bridge.GetVersion(out var versionInfo)) != MCUSerialBridgeError.Successful)
             {
                 Console.WriteLine($"MCU GetVersion FAILED: {err.ToDescription()}");
+                Bridge.Close();
                 return;
             }
             Console.WriteLine($"MCU GetVersion OK: {versionInfo}");
@@ -489,6 +491,7 @@ namespace MedullaAdapter
             if ((err = Bridge.GetState(out var mcuState)) != MCUSerialBridgeError.Successful)
             {
                 Console.WriteLine($"MCU GetState FAILED: {err.ToDescription()}");
+                Bridge.Close();
                 return;
             }
             Console.WriteLine($"MCU GetState OK: {mcuState}");
@@ -530,6 +533,7 @@ namespace MedullaAdapter
                 if (ret != MCUSerialBridgeError.Successful)
                 {
                     Console.WriteLine($"MCU Configure FAILED: {ret.ToDescription()}");
+                    Bridge.Close();
                     return;
                 }
                 Console.WriteLine($"MCU Configure OK");
@@ -540,6 +544,7 @@ namespace MedullaAdapter
             catch (Exception ex)
             {
                 Console.WriteLine("Configure Exception: " + ex.Message);
+                Bridge.Close();
                 return;
             }
 

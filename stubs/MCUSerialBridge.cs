@@ -90,6 +90,13 @@ namespace MCUSerialBridgeCLR
             return MCUSerialBridgeError.Successful;
         }
 
+        public MCUSerialBridgeError Close()
+        {
+            if (_port == null) return MCUSerialBridgeError.NotOpened;
+            _port = null;
+            return MCUSerialBridgeError.Successful;
+        }
+
         public MCUSerialBridgeError Reset()
         {
             if (_port == null) return MCUSerialBridgeError.NotOpened;
