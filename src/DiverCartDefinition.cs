@@ -536,7 +536,7 @@ namespace MedullaAdapter
                     Bridge.Close();
                     return;
                 }
-                Console.WriteLine($"MCU Configure OK");
+                Console.WriteLine("MCU Configure OK");
                 // 判断返回值
                 Console.WriteLine("MCU Configure {0}",
                     ret == MCUSerialBridgeError.Successful ? "OK" : $"FAILED: 0x{(uint)ret:X8}");
@@ -598,10 +598,10 @@ namespace MedullaAdapter
                         // rad/s. Tan grows without bound near 90 degrees, so MaxManualTheta has to
                         // stay well below that.
                         double normal = vt * Math.Tan(
-                            MyParking.Shared.AngleMath.DegreesToRadians(target_theta)) /
+                            AngleMath.DegreesToRadians(target_theta)) /
                             chassis.ControlPointRadiusMeters;
                         if (!chassis.SendBodyTwist(
-                            new Twist2D(vt, 0d, (double)normal),
+                            new Twist2D(vt, 0d, normal),
                             interval))
                         {
                             chassis.StopImmediately();
@@ -614,7 +614,7 @@ namespace MedullaAdapter
 
                 case ManualControlMode.Crab:
                     {
-                        double steeringRad = MyParking.Shared.AngleMath.DegreesToRadians(
+                        double steeringRad = AngleMath.DegreesToRadians(
                             target_theta);
                         // The steering angle is mapped to a crab angle through the
                         // track-to-wheelbase ratio, then clamped to plus or minus 30 degrees so
@@ -626,7 +626,7 @@ namespace MedullaAdapter
                         // atan(0.218), roughly 12.3 degrees.
                         double crab = Math.Atan(kAngle * Math.Tan(steeringRad));
 
-                        double maxCrab = MyParking.Shared.AngleMath.DegreesToRadians(30d);
+                        double maxCrab = AngleMath.DegreesToRadians(30d);
                         crab = Math.Max(-maxCrab, Math.Min(maxCrab, crab));
 
                         double crabOmega =
@@ -662,7 +662,7 @@ namespace MedullaAdapter
                         // negative setting is treated as 0, which allows no spin at all.
                         double spinLinear = vt / chassis.MaximumWheelRadiusMeters;
                         double maximumSpinRadPerSecond =
-                            MyParking.Shared.AngleMath.DegreesToRadians(
+                            AngleMath.DegreesToRadians(
                                 Math.Max(0f, MaxSpinAngularSpeedDegreesPerSecond));
                         double spinAngular = Math.Max(
                             -maximumSpinRadPerSecond,
@@ -750,7 +750,7 @@ namespace MedullaAdapter
             chassis.StopImmediately();
 
             double toleranceRad =
-                MyParking.Shared.AngleMath.DegreesToRadians(2d);
+                AngleMath.DegreesToRadians(2d);
             bool aligned;
             if (mode == ManualControlMode.Spin)
             {
