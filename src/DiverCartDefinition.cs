@@ -584,8 +584,8 @@ namespace MedullaAdapter
             // For example, with x = 0.5, a power of 2 and MaxManualTheta = 30, the angle is -(0.25
             // * 30) = -7.5 degrees. The sign is inverted.
             float vt = speedThreshold * y;
-            float abs_power = (float)Math.Pow(Math.Abs(x), ManualThetaPow) * Math.Sign(x);
-            float target_theta = -abs_power * MaxManualTheta;
+            float signedPower = (float)Math.Pow(Math.Abs(x), ManualThetaPow) * Math.Sign(x);
+            float targetTheta = -signedPower * MaxManualTheta;
 
             ManualMode = (int)mode;
 
@@ -598,7 +598,7 @@ namespace MedullaAdapter
                         // rad/s. Tan grows without bound near 90 degrees, so MaxManualTheta has to
                         // stay well below that.
                         double normal = vt * Math.Tan(
-                            AngleMath.DegreesToRadians(target_theta)) /
+                            AngleMath.DegreesToRadians(targetTheta)) /
                             chassis.ControlPointRadiusMeters;
                         if (!chassis.SendBodyTwist(
                             new Twist2D(vt, 0d, normal),
@@ -615,7 +615,7 @@ namespace MedullaAdapter
                 case ManualControlMode.Crab:
                     {
                         double steeringRad = AngleMath.DegreesToRadians(
-                            target_theta);
+                            targetTheta);
                         // The steering angle is mapped to a crab angle through the
                         // track-to-wheelbase ratio, then clamped to plus or minus 30 degrees so
                         // the yaw term below stays bounded.
