@@ -29,7 +29,7 @@ namespace MedullaAdapter
             if (!cart.GhostMode && cart.State == DiverCartDefinition.CartState.NotStart) return;  //ghostMode优先级高于模式判断
             // Runs the reset when the remote is connected and SA is on. TriggerOnce is passed 300,
             // and the reset turns TransmitterControlEnable back on.
-            TriggerOnce(cart.TransmitterConnected && cart.Transmitter_SA, 300, _resetTransmitterState);
+            TriggerOnce(cart.TransmitterConnected && cart.Transmitter_SA, 300, ResetTransmitterState);
             // Losing the link or switching SA off at once removes remote priority. It can only
             // come back through the TriggerOnce reset above.
             if (!cart.TransmitterConnected || !cart.Transmitter_SA) cart.TransmitterControlEnable = false;
@@ -68,7 +68,7 @@ namespace MedullaAdapter
             UpdateSendSpeedLimit();  //  --------------------计算最大速度
             UpdateLightMode();     
         }
-        private void _resetTransmitterState()
+        private void ResetTransmitterState()
         {
             cart.TransmitterControlEnable = true;
             cart.TransmitterLastTime = DateTime.Now;
