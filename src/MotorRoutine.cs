@@ -155,9 +155,9 @@ namespace MedullaAdapter
                     cart.TransmitterSpeed, deltaTime);  //底盘不动
                 // Both arms get the same signed speed from the right stick X axis, so they open or
                 // close together.
-                float leftArmSpeed =cart.TransmitterRightJoystickValX * cart.ManualArmSpeedFac;
-                cart.SpeedLeftArm = leftArmSpeed;
-                cart.SpeedRightArm = leftArmSpeed;
+                float armSpeed =cart.TransmitterRightJoystickValX * cart.ManualArmSpeedFac;
+                cart.SpeedLeftArm = armSpeed;
+                cart.SpeedRightArm = armSpeed;
             }
             else
             {
@@ -614,21 +614,21 @@ namespace MedullaAdapter
                     // and dt 0.1 s, a send of 0.2 toward a target of 1.0 becomes 0.25.
                     send += Math.Sign(deltaSpeed) * accelerationLimit;
                 }
-                float maxV0Sp = 0;
-                maxV0Sp = Math.Max(maxV0Sp, Math.Abs(cart.SpeedLFL));
-                maxV0Sp = Math.Max(maxV0Sp, Math.Abs(cart.SpeedLFR));
-                maxV0Sp = Math.Max(maxV0Sp, Math.Abs(cart.SpeedRFL));
-                maxV0Sp = Math.Max(maxV0Sp, Math.Abs(cart.SpeedRFR));
-                maxV0Sp = Math.Max(maxV0Sp, Math.Abs(cart.SpeedLRL));
-                maxV0Sp = Math.Max(maxV0Sp, Math.Abs(cart.SpeedLRR));
-                maxV0Sp = Math.Max(maxV0Sp, Math.Abs(cart.SpeedRRL));
-                maxV0Sp = Math.Max(maxV0Sp, Math.Abs(cart.SpeedRRR));
+                float maxWheelSpeed = 0;
+                maxWheelSpeed = Math.Max(maxWheelSpeed, Math.Abs(cart.SpeedLFL));
+                maxWheelSpeed = Math.Max(maxWheelSpeed, Math.Abs(cart.SpeedLFR));
+                maxWheelSpeed = Math.Max(maxWheelSpeed, Math.Abs(cart.SpeedRFL));
+                maxWheelSpeed = Math.Max(maxWheelSpeed, Math.Abs(cart.SpeedRFR));
+                maxWheelSpeed = Math.Max(maxWheelSpeed, Math.Abs(cart.SpeedLRL));
+                maxWheelSpeed = Math.Max(maxWheelSpeed, Math.Abs(cart.SpeedLRR));
+                maxWheelSpeed = Math.Max(maxWheelSpeed, Math.Abs(cart.SpeedRRL));
+                maxWheelSpeed = Math.Max(maxWheelSpeed, Math.Abs(cart.SpeedRRR));
 
                 // When slowing down, the sent limit drops at once to the fastest wheel command,
                 // but not below it, so the ramp never sits above what the wheels now need.
-                if (target < maxV0Sp && send > maxV0Sp)
+                if (target < maxWheelSpeed && send > maxWheelSpeed)
                 {
-                    send = maxV0Sp;
+                    send = maxWheelSpeed;
                 }
 
                 cart.SendThresSpeed = send;
